@@ -286,8 +286,36 @@ internal static class FastFiveSetup
             if (!File.Exists(exe)) return;
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             string lnk = Path.Combine(desktop, "Fast Five HD.lnk");
-            ProcessStartInfo psi = new ProcessStartInfo(exe) { WorkingDirectory = dir, UseShellExecute = true };
-            Process.Start(psi);
+            // The smallest valid Windows shell link (.lnk) to exe, starting in dir: the header, a
+            // LinkInfo with the target's local path, and the working folder as StringData.
+            byte[] target = Encoding.Default.GetBytes(Path.GetFullPath(exe) + "\0");
+            string work = Path.GetFullPath(dir);
+            using (BinaryWriter w = new BinaryWriter(File.Create(lnk)))
+            {
+                // ShellLinkHeader, 76 bytes; flags HasLinkInfo | HasWorkingDir | IsUnicode.
+                w.Write(0x4C);
+                w.Write(new Guid("00021401-0000-0000-C000-000000000046").ToByteArray());
+                w.Write(0x02 | 0x10 | 0x80);
+                w.Write(new byte[36]);  // attributes, three file times, file size, icon index
+                w.Write(1);             // show normal
+                w.Write(new byte[12]);  // hot key and reserved fields
+                // LinkInfo: a 28-byte header, a 17-byte VolumeID (fixed drive, empty label), the
+                // LocalBasePath and an empty CommonPathSuffix.
+                w.Write(28 + 17 + target.Length + 1);
+                w.Write(28);
+                w.Write(1);             // VolumeIDAndLocalBasePath
+                w.Write(28);
+                w.Write(28 + 17);
+                w.Write(0);
+                w.Write(28 + 17 + target.Length);
+                w.Write(17); w.Write(3); w.Write(0); w.Write(16); w.Write((byte)0);
+                w.Write(target);
+                w.Write((byte)0);
+                // WORKING_DIR as counted UTF-16, then the ExtraData terminal block.
+                w.Write((ushort)work.Length);
+                w.Write(Encoding.Unicode.GetBytes(work));
+                w.Write(0);
+            }
         }
         catch { }
     }
