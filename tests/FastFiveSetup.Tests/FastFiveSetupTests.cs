@@ -106,8 +106,8 @@ public sealed class FastFiveSetupTests : IDisposable
         Folder("Desktop");
         var run = Setup("--silent", "--shortcut", "--apk", apk, "--dir", dir);
         Assert.True(run.rc == 0, run.error);
-        string lnk = BitConverter.ToString(File.ReadAllBytes(Path.Combine(root, "Desktop", "Fast Five HD.lnk")));
         Func<byte[], string> hex = BitConverter.ToString;
+        string lnk = hex(File.ReadAllBytes(Path.Combine(root, "Desktop", "Fast Five HD.lnk")));
         Assert.StartsWith(hex(BitConverter.GetBytes(0x4C)) + "-"
             + hex(new Guid("00021401-0000-0000-C000-000000000046").ToByteArray()), lnk);
         Assert.Contains(hex(Encoding.Default.GetBytes(Path.Combine(dir, "fast5_win.exe") + "\0")), lnk);
