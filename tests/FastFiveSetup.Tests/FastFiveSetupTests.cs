@@ -24,9 +24,9 @@ public sealed class FastFiveSetupTests : IDisposable
     public FastFiveSetupTests()
     {
         temp = Folder("tmp");
-        string res = Folder(Path.Combine("GloftF5HP", "res", "sub"));
-        File.WriteAllText(Path.Combine(res, "a.bin"), "a");
-        File.WriteAllText(Path.Combine(res, "..", "b.bin"), "b");
+        string sub = Folder(Path.Combine("GloftF5HP", "res", "sub"));
+        File.WriteAllText(Path.Combine(sub, "a.bin"), "a");
+        File.WriteAllText(Path.Combine(sub, "..", "b.bin"), "b");
         apk = Path.Combine(root, "game.apk");
         using (ZipArchive zip = ZipFile.Open(apk, ZipArchiveMode.Create)) zip.CreateEntry("AndroidManifest.xml");
         dir = Path.Combine(root, "installed");
